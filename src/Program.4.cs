@@ -7,21 +7,7 @@ namespace EmailAPI
 {
     partial class Program
     {
-        // the structure of a row
-        struct result
-        {
-            public string email;
-            public string type;
-            public string time;
-            public string message;
-        }
-
-        /// <summary>
-        /// Rows accumulate across calls and nothing here clears the list.
-        /// </summary>
-        static List<result> Results = new List<result>();
-
-        static async void RunSample()
+        static async void RunSample(string apiKey)
         {
             // Whole seconds since the Unix epoch in UTC.
             int now = (int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;

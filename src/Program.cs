@@ -8,7 +8,7 @@ using System.IO;
 namespace EmailAPI
 
 {
-    class Program
+    partial class Program
     {
         static List<result> Results;
         static String resultfile = "\\jallenor\\emailresult.log";
@@ -150,6 +150,10 @@ namespace EmailAPI
             // Problems are added as ordinary rows so the summary prints and logs them like
             // results.
             Results.Add(new result() { email = "Problem contacting server", type = "Problem", time = DateTime.Now.ToString(), message = msg });
+        }
+        public static void problem(System.Net.HttpStatusCode status)
+        {
+            problem(status.ToString());
         }
         class result
         {
