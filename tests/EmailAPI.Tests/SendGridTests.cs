@@ -113,6 +113,8 @@ namespace EmailAPI.Tests
             {
                 String output = ProgramTests.Run(server.host, "sendgrid", "KEY", "UNSUBSCRIBES").output;
                 Assert.Matches("^Results:\n\n" + Problem + "No unssubscribres\n\n$", output);
+                output = ProgramTests.Run(server.host, "sendgrid", "WRONG", "UNSUBSCRIBES").output;
+                Assert.Matches("^Results:\n\n" + Problem + "Unauthorized\n\n$", output);
             }
         }
     }
