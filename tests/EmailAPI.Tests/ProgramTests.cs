@@ -26,6 +26,16 @@ namespace EmailAPI.Tests
             return (output, File.Exists(log) ? File.ReadAllText(log) : null);
         }
 
+        // A loopback port that nothing listens on.
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         [Fact]
         public void FewerThanThreeArgumentsPrintTheUsage()
         {
@@ -43,11 +53,7 @@ namespace EmailAPI.Tests
         [Fact]
         public void StatusWithoutServerLogsAndPrintsTheProblem()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var (output, log) = Run("http://127.0.0.1:" + port, "sendgrid", "KEY", "STATUS", "a@example.com");
+            var (output, log) = Run("http://127.0.0.1:" + FreePort(), "sendgrid", "KEY", "STATUS", "a@example.com");
             Assert.StartsWith("Problem contacting server\tProblem\t-\t", output);
             Assert.Contains("Connection refused", output);
             Assert.Equal(output, log);

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -33,10 +32,7 @@ namespace EmailAPI.Tests
             {
                 String file = Path.GetTempFileName();
                 File.WriteAllText(file, data.Replace('\'', '"'));
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
+                int port = ProgramTests.FreePort();
                 process = Process.Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "SendGridServer.dll"), port.ToString(), "KEY", file });
                 host = "http://127.0.0.1:" + port;
                 for (int tries = 0; ; tries++)
