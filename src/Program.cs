@@ -58,12 +58,15 @@ namespace EmailAPI
                 {
                     // The message uses the same four tab-separated columns as a result row, so the
                     // log keeps one format.
-                    msg = String.Format("Problem contacting server\tProblem\t-\t" 
+                    msg = "Problem contacting server\tProblem\t-\t" 
                         + e.Message + ":" 
-                        + e.InnerException.Message);
+                        + e.InnerException?.Message;
                     writer.WriteLine(msg);
                 }
-                writer.Close();
+                finally
+                {
+                    writer.Close();
+                }
             }
             else
             {
