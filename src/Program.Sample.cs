@@ -10,7 +10,7 @@ namespace EmailAPI
         static async void RunSample(string apiKey)
         {
             // Whole seconds since the Unix epoch in UTC.
-            int now = (int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+            int now = (int)DateTime.UtcNow.Subtract(DateTime.UnixEpoch).TotalSeconds;
             int daySeconds = 24 * 60 * 60;
             // The window is 30 days: start_time is now minus 30 * 86400 = 2,592,000 seconds. At
             // most 500 rows from offset 0 are requested.

@@ -143,10 +143,7 @@ namespace EmailAPI
         {
             // Seconds after the Unix epoch in UTC, shown in local time. For example, 86400 gives
             // 1970-01-02 00:00 UTC.
-            DateTime dateTime = new
-           DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc);
-            dateTime = dateTime.AddSeconds(unixTimeStamp).ToLocalTime();
-            return dateTime;
+            return DateTime.UnixEpoch.AddSeconds(unixTimeStamp).ToLocalTime();
         }
         public static void problem(String msg)
         {
